@@ -774,6 +774,7 @@ namespace MyNamespace
 			// Required for Windows Form Designer support
 			//
 			InitializeComponent();
+			EnableGo(true);
 		}
 
 		//
@@ -1090,6 +1091,15 @@ namespace MyNamespace
 			rbRange10.Enabled = enable;
 		}
 
+		private void SetLogFormatRadiosEnabled(bool enable)
+		{
+			rbLogNone.Enabled = enable;
+			rbLogRaw.Enabled = enable;
+			rbLogSingle.Enabled = enable;
+			rbLogAll.Enabled = enable;
+			rbLogClear.Enabled = enable;
+		}
+
 		/// <summary>
 		/// Index 6 maps to NoChange.
 		/// </summary>
@@ -1113,6 +1123,7 @@ namespace MyNamespace
 		{
 			DeviceCombo.Enabled = enable;
 			SetRangeRadiosEnabled(enable);
+			SetLogFormatRadiosEnabled(enable);
 			DifferentialCheck.Enabled = enable;
 			HzEdit.Enabled = enable;
 			GoButton.Enabled = enable;
