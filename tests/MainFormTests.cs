@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using AIOAIONet;
-using MyNamespace;
 using Xunit;
 
 namespace MyNamespace.Tests
@@ -17,7 +16,7 @@ namespace MyNamespace.Tests
 	/// </summary>
 	public class MainFormTests : IDisposable
 	{
-		private const BindingFlags Private = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+		private const BindingFlags AnyMember = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 		private const int AM_DEPTH = 0x400 + 0x98;
 		private const string AllHeader = "\"Row#\",\"Ch0\",\"Ch1\",\"Ch2\",\"Ch3\",\"Ch4\",\"Ch5\",\"Ch6\",\"Ch7\"";
 
@@ -51,7 +50,7 @@ namespace MyNamespace.Tests
 		private static object Call(object target, string method, params object[] args)
 		{
 			Type type = target as Type ?? target.GetType();
-			return type.GetMethod(method, Private).Invoke(target is Type ? null : target, args);
+			return type.GetMethod(method, AnyMember).Invoke(target is Type ? null : target, args);
 		}
 
 		private static uint In32(ulong iBoard, uint offset)
@@ -241,7 +240,7 @@ namespace MyNamespace.Tests
 		// Writes each buffer of words through a logger of that format, and answers the file.
 		private byte[] Log(int format, string writer, params int[][] buffers)
 		{
-			typeof(MainForm).GetField("LogFormat", Private).SetValue(form, Enum.ToObject(typeof(MainForm).GetField("LogFormat", Private).FieldType, format));
+			typeof(MainForm).GetField("LogFormat", AnyMember).SetValue(form, Enum.ToObject(typeof(MainForm).GetField("LogFormat", AnyMember).FieldType, format));
 			Type type = typeof(MainForm).GetNestedType("TLogThread", BindingFlags.NonPublic);
 			object logger = Activator.CreateInstance(type, true);
 			Call(logger, "OpenFN", "t");
@@ -252,7 +251,7 @@ namespace MyNamespace.Tests
 				Call(logger, writer, p, (uint)words.Length * 4);
 				Marshal.FreeHGlobal(p);
 			}
-			((IDisposable)type.GetField("LogFil", Private).GetValue(logger)).Dispose();
+			((IDisposable)type.GetField("LogFil", AnyMember).GetValue(logger)).Dispose();
 			string file = Directory.GetFiles(dir).Single();
 			byte[] bytes = File.ReadAllBytes(file);
 			File.Delete(file);

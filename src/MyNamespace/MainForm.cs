@@ -1091,15 +1091,6 @@ namespace MyNamespace
 			rbRange10.Enabled = enable;
 		}
 
-		private void SetLogFormatRadiosEnabled(bool enable)
-		{
-			rbLogNone.Enabled = enable;
-			rbLogRaw.Enabled = enable;
-			rbLogSingle.Enabled = enable;
-			rbLogAll.Enabled = enable;
-			rbLogClear.Enabled = enable;
-		}
-
 		/// <summary>
 		/// Index 6 maps to NoChange.
 		/// </summary>
@@ -1123,7 +1114,8 @@ namespace MyNamespace
 		{
 			DeviceCombo.Enabled = enable;
 			SetRangeRadiosEnabled(enable);
-			SetLogFormatRadiosEnabled(enable);
+			foreach (Control rb in LogFormatRadios.Controls)
+				rb.Enabled = enable;
 			DifferentialCheck.Enabled = enable;
 			HzEdit.Enabled = enable;
 			GoButton.Enabled = enable;
