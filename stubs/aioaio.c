@@ -12,7 +12,6 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <time.h>
 #include <errno.h>
 #include "win32.h"
 
@@ -47,7 +46,6 @@ struct read {
 	void *data;
 	uint32_t size;
 	void *event;
-	unsigned serial;
 };
 
 struct board {
@@ -58,7 +56,6 @@ struct board {
 	double volts[8];
 	struct read reads[QUEUE];
 	int readCount;
-	unsigned serial;
 	int threadStarted;
 };
 
@@ -92,8 +89,6 @@ static void *convert(void *arg)
 {
 	struct board *b = arg;
 	struct timespec due;
-	unsigned serial;
-	double seconds;
 	uint32_t i, *data;
 
 	pthread_mutex_lock(&lock);
@@ -103,18 +98,10 @@ static void *convert(void *arg)
 			continue;
 		}
 		/* A buffer of size / 4 words takes (size / 4) / Hz seconds to convert. */
-		serial = b->reads[0].serial;
-		seconds = b->reads[0].size / 4 / b->hz;
-		clock_gettime(CLOCK_REALTIME, &due);
-		due.tv_sec += (time_t)seconds;
-		due.tv_nsec += (long)((seconds - floor(seconds)) * 1e9);
-		if (due.tv_nsec >= 1000000000L) {
-			due.tv_sec++;
-			due.tv_nsec -= 1000000000L;
-		}
-		while (ready(b) && b->reads[0].serial == serial && pthread_cond_timedwait(&changed, &lock, &due) != ETIMEDOUT)
+		due = after(b->reads[0].size / 4 / b->hz);
+		while (ready(b) && pthread_cond_timedwait(&changed, &lock, &due) != ETIMEDOUT)
 			;
-		if (!ready(b) || b->reads[0].serial != serial)
+		if (!ready(b))
 			continue;
 		data = b->reads[0].data;
 		for (i = 0; i < b->reads[0].size / 4; i++) {
@@ -298,7 +285,7 @@ uint32_t PIO_DMAPiongIn(uint64_t iBoard, void *pData, uint32_t dataSize, OVERLAP
 	else if (!io_begin(pOverlap->hEvent))
 		error = ERROR_INVALID_HANDLE;
 	else {
-		b->reads[b->readCount++] = (struct read){ pData, dataSize, pOverlap->hEvent, b->serial++ };
+		b->reads[b->readCount++] = (struct read){ pData, dataSize, pOverlap->hEvent };
 		pthread_cond_broadcast(&changed);
 	}
 	pthread_mutex_unlock(&lock);

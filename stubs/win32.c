@@ -8,7 +8,6 @@
  */
 #include <errno.h>
 #include <pthread.h>
-#include <time.h>
 #include "win32.h"
 
 #define INFINITE 0xFFFFFFFFu
@@ -167,17 +166,10 @@ int ReleaseSemaphore(void *hSemaphore, int lReleaseCount, int *lpPreviousCount)
 uint32_t WaitForSingleObject(void *hHandle, uint32_t dwMilliseconds)
 {
 	struct object *o;
-	struct timespec deadline;
+	struct timespec deadline = after(dwMilliseconds / 1000.0);
 	uint32_t result = WAIT_FAILED;
 	int timedOut = dwMilliseconds == 0;
 
-	clock_gettime(CLOCK_REALTIME, &deadline);
-	deadline.tv_sec += dwMilliseconds / 1000;
-	deadline.tv_nsec += dwMilliseconds % 1000 * 1000000L;
-	if (deadline.tv_nsec >= 1000000000L) {
-		deadline.tv_sec++;
-		deadline.tv_nsec -= 1000000000L;
-	}
 	pthread_mutex_lock(&lock);
 	while ((o = get(hHandle, FREE))) {
 		if (take(o)) {
@@ -255,8 +247,6 @@ int GetOverlappedResult(void *hFile, OVERLAPPED *lpOverlapped, uint32_t *lpNumbe
 	else {
 		if (bWait)
 			take(o);
-		lpOverlapped->Internal = o->error;
-		lpOverlapped->InternalHigh = o->bytes;
 		*lpNumberOfBytesTransferred = o->bytes;
 		error = o->error;
 	}

@@ -240,7 +240,8 @@ namespace MyNamespace.Tests
 		// Writes each buffer of words through a logger of that format, and answers the file.
 		private byte[] Log(int format, string writer, params int[][] buffers)
 		{
-			typeof(MainForm).GetField("LogFormat", AnyMember).SetValue(form, Enum.ToObject(typeof(MainForm).GetField("LogFormat", AnyMember).FieldType, format));
+			FieldInfo logFormat = typeof(MainForm).GetField("LogFormat", AnyMember);
+			logFormat.SetValue(form, Enum.ToObject(logFormat.FieldType, format));
 			Type type = typeof(MainForm).GetNestedType("TLogThread", BindingFlags.NonPublic);
 			object logger = Activator.CreateInstance(type, true);
 			Call(logger, "OpenFN", "t");
