@@ -138,9 +138,14 @@ namespace MyNamespace.Tests
 		public void GoRejectsAChannelCountOutsideOneToEightBeforeTheBoard()
 		{
 			Get<TextBox>("ChEdit").Text = "9";
-			Exception e = Assert.Throws<Exception>(() => Get<Button>("GoButton").PerformClick());
-			Assert.Equal("Invalid channel count: 9", e.Message);
-			Assert.Equal("", Memo);
+			Get<Button>("GoButton").PerformClick();
+			Assert.Equal("Invalid channel count: 9\r\n", Memo);
+			Assert.True(Get<Button>("GoButton").Enabled);
+			// Text that is no number is reported the same way, and Go can be clicked again.
+			Get<TextBox>("ChEdit").Text = "x";
+			Get<Button>("GoButton").PerformClick();
+			Assert.DoesNotContain("DMADataSize", Memo);
+			Assert.True(Get<Button>("GoButton").Enabled);
 		}
 
 		[Fact]
@@ -280,6 +285,26 @@ namespace MyNamespace.Tests
 				LogRows(3, "WriteAllChannels", words));
 			Assert.Equal(new[] { "0\tCh=0 raw=9830 0x2666", "1\tSYNC / Overflow?", "2\tCh=1 raw=-13107 0xCCCD" },
 				LogRows(4, "WriteClearAll", words));
+		}
+
+		[Fact]
+		public void StopWritesEveryBufferStillQueuedForTheLogger()
+		{
+			typeof(MainForm).GetField("DMADataSize", AnyMember).SetValue(form, 8u);
+			FieldInfo logFormat = typeof(MainForm).GetField("LogFormat", AnyMember);
+			logFormat.SetValue(form, Enum.ToObject(logFormat.FieldType, 4));
+			object logger = Activator.CreateInstance(typeof(MainForm).GetNestedType("TLogThread", BindingFlags.NonPublic), true);
+			Call(logger, "OpenFN", "t");
+			// Four buffers wait in the queue when the logger is started and at once stopped.
+			for (int i = 0; i < 4; i++)
+			{
+				IntPtr p = Marshal.AllocHGlobal(8);
+				Marshal.Copy(new[] { Word(0, i), Word(1, i) }, 0, p, 2);
+				Call(logger, "PutItem", p);
+			}
+			Call(logger, "Start");
+			Call(logger, "Terminate");
+			Assert.Equal(9, File.ReadAllLines(Directory.GetFiles(dir).Single()).Length);
 		}
 
 		[Fact]

@@ -38,11 +38,7 @@ namespace AIOAIONet
         {
             Auto = 0,
             Size = 1,
-            /// <summary>
-            /// Size and Rate share the value 1, so the driver cannot tell them apart and converting
-            /// 1 back to this enum gives whichever name the runtime picks.
-            /// </summary>
-            Rate = 1
+            Rate = 2
         }
 
         public enum IRQIndex : uint
@@ -154,13 +150,13 @@ namespace AIOAIONet
         [DllImport("AIOAIO.DLL", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         internal static extern UInt32 ADC_SetCallback(UInt64 iBoard, Sequencer ADC, CallbackType callbackType, IntPtr callback);
         /// <summary>
-        /// The arrays are declared out, so the marshaller builds them from what the native side
-        /// returns rather than from buffers passed in.
+        /// The arrays are buffers of at least DataCt elements that the caller passes in and the
+        /// driver fills.
         /// </summary>
         [DllImport("AIOAIO.DLL", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern UInt32 ADC_GetDataV(UInt64 iBoard, Sequencer ADC, UInt32 DataCt, out UInt32 pGotDataCt, out double[] Data, out UInt16[] Status, out UInt16[] Timestamps);
+        internal static extern UInt32 ADC_GetDataV(UInt64 iBoard, Sequencer ADC, UInt32 DataCt, out UInt32 pGotDataCt, [Out] double[] Data, [Out] UInt16[] Status, [Out] UInt16[] Timestamps);
         [DllImport("AIOAIO.DLL", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern UInt32 ADC_GetDataRaw(UInt64 iBoard, Sequencer ADC, UInt32 DataCt, out UInt32 pGotDataCt, out UInt16[] Data, out UInt16[] Status, out UInt16[] Timestamps);
+        internal static extern UInt32 ADC_GetDataRaw(UInt64 iBoard, Sequencer ADC, UInt32 DataCt, out UInt32 pGotDataCt, [Out] UInt16[] Data, [Out] UInt16[] Status, [Out] UInt16[] Timestamps);
         [DllImport("AIOAIO.DLL", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         internal static extern UInt32 ADC_PollData(UInt64 iBoard, Sequencer ADC);
         [DllImport("AIOAIO.DLL", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]

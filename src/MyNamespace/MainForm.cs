@@ -303,10 +303,12 @@ namespace MyNamespace
 				// The extra semaphore count wakes a GetItem that is blocked on an empty list.
 				// GetItem then returns zero and Run leaves its loop.
 				ReleaseSemaphore(hItemSem,1,IntPtr.Zero);
-				// This blocks the calling data thread until the logger finishes its current buffer
-				// and flushes the file, so that thread's exit waits on disk writes.
+				// This blocks the calling data thread until the logger has written every queued buffer
+				// and flushed the file, so that thread's exit waits on disk writes.
 				_thread.Join();
 				WaitForSingleObject(hItemMutex,0);
+				foreach (IntPtr pItem in Items)
+					Marshal.FreeHGlobal(pItem);
 				Items.Clear();
 				CloseHandle(hItemMutex);
 				CloseHandle(hItemSem);
@@ -419,7 +421,8 @@ namespace MyNamespace
 					return;
                 }
 				
-				while (!_terminateRequested)
+				// After Terminate, the buffers still queued are written before the loop ends.
+				while (!_terminateRequested || Items.Count > 0)
 				{
 					IntPtr pItem = GetItem();
 					if (pItem == IntPtr.Zero)
@@ -673,18 +676,25 @@ namespace MyNamespace
 		#endregion
 
 		#region private class ReadData
+		// Pinned for its whole life, so the OVERLAPPED that the driver keeps during a read
+		// does not move.
+		[StructLayout(LayoutKind.Sequential)]
 		private class ReadData
         {
 			public IntPtr pData;
 			public OVERLAPPED ovl;
+			private GCHandle hPin;
 			public ReadData(uint size)
 			{
 				pData = Marshal.AllocHGlobal((int)size);
 				ovl = new OVERLAPPED();
 				ovl.hEvent = CreateEvent(IntPtr.Zero, false, false, null);
+				hPin = GCHandle.Alloc(this, GCHandleType.Pinned);
 			}
 			public void Dispose()
 			{
+				if (hPin.IsAllocated)
+					hPin.Free();
 				if (pData != IntPtr.Zero)
 				{
 					Marshal.FreeHGlobal(pData);
@@ -879,11 +889,23 @@ namespace MyNamespace
 
 			int irad = RangeRadiosSelectedIndex();
 			bool idiff = DifferentialCheck.Checked;
-			// Non-numeric text throws here, before anything on the board is changed.
-			uint iNumCh = uint.Parse(ChEdit.Text);
-			if (iNumCh < 1 || iNumCh > 8)
-				throw new Exception("Invalid channel count: " + iNumCh);
-			double dblHz = Double.Parse(HzEdit.Text);
+			uint iNumCh;
+			double dblHz;
+			try
+			{
+				// Non-numeric text throws here, before anything on the board is changed.
+				iNumCh = uint.Parse(ChEdit.Text);
+				if (iNumCh < 1 || iNumCh > 8)
+					throw new Exception("Invalid channel count: " + iNumCh);
+				dblHz = Double.Parse(HzEdit.Text);
+			}
+			catch (Exception ex)
+			{
+				// The error goes to the log box and Go is enabled again, as on the failed starts below.
+				LogMemo.AppendText(ex.Message + "\r\n");
+				EnableGo(true);
+				return;
+			}
 
 			LogFormat = (LogFormatType) LogFormatRadiosSelectedIndex();
 
