@@ -242,14 +242,20 @@ namespace MyNamespace.Tests
 				Assert.Equal(head, string.Join("|", File.ReadAllLines(files[0]).Take(2)));
 		}
 
-		// Writes each buffer of words through a logger of that format, and answers the file.
-		private byte[] Log(int format, string writer, params int[][] buffers)
+		// A logger of that format, with its file open.
+		private object Logger(int format)
 		{
 			FieldInfo logFormat = typeof(MainForm).GetField("LogFormat", AnyMember);
 			logFormat.SetValue(form, Enum.ToObject(logFormat.FieldType, format));
-			Type type = typeof(MainForm).GetNestedType("TLogThread", BindingFlags.NonPublic);
-			object logger = Activator.CreateInstance(type, true);
+			object logger = Activator.CreateInstance(typeof(MainForm).GetNestedType("TLogThread", BindingFlags.NonPublic), true);
 			Call(logger, "OpenFN", "t");
+			return logger;
+		}
+
+		// Writes each buffer of words through a logger of that format, and answers the file.
+		private byte[] Log(int format, string writer, params int[][] buffers)
+		{
+			object logger = Logger(format);
 			foreach (int[] words in buffers)
 			{
 				IntPtr p = Marshal.AllocHGlobal(words.Length * 4);
@@ -257,7 +263,7 @@ namespace MyNamespace.Tests
 				Call(logger, writer, p, (uint)words.Length * 4);
 				Marshal.FreeHGlobal(p);
 			}
-			((IDisposable)type.GetField("LogFil", AnyMember).GetValue(logger)).Dispose();
+			((IDisposable)logger.GetType().GetField("LogFil", AnyMember).GetValue(logger)).Dispose();
 			string file = Directory.GetFiles(dir).Single();
 			byte[] bytes = File.ReadAllBytes(file);
 			File.Delete(file);
@@ -291,10 +297,7 @@ namespace MyNamespace.Tests
 		public void StopWritesEveryBufferStillQueuedForTheLogger()
 		{
 			typeof(MainForm).GetField("DMADataSize", AnyMember).SetValue(form, 8u);
-			FieldInfo logFormat = typeof(MainForm).GetField("LogFormat", AnyMember);
-			logFormat.SetValue(form, Enum.ToObject(logFormat.FieldType, 4));
-			object logger = Activator.CreateInstance(typeof(MainForm).GetNestedType("TLogThread", BindingFlags.NonPublic), true);
-			Call(logger, "OpenFN", "t");
+			object logger = Logger(4);
 			// Four buffers wait in the queue when the logger is started and at once stopped.
 			for (int i = 0; i < 4; i++)
 			{
