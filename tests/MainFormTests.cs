@@ -242,7 +242,7 @@ namespace MyNamespace.Tests
 				Assert.Equal(head, string.Join("|", File.ReadAllLines(files[0]).Take(2)));
 		}
 
-		// A logger of that format, with its file open.
+		// A logger of that format, with its file open (None opens none).
 		private object Logger(int format)
 		{
 			FieldInfo logFormat = typeof(MainForm).GetField("LogFormat", AnyMember);
@@ -338,7 +338,7 @@ namespace MyNamespace.Tests
 		public void AllChannelsScalesCountsByTheRange(string radio, double volts)
 		{
 			Choose(radio);
-			object logger = Activator.CreateInstance(typeof(MainForm).GetNestedType("TLogThread", BindingFlags.NonPublic), true);
+			object logger = Logger(0);
 			Assert.Equal(volts, (double)Call(logger, "CountsToVolts", (short)16384, form));
 		}
 	}
