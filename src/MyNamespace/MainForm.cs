@@ -132,8 +132,8 @@ namespace MyNamespace
 				ulong iBoard = main.iBoard;
 				uint size = main.DMADataSize;
 
-				IntPtr pTemp;
-				uint error = AIOAIO.PIO_GetDeviceHandle(iBoard, out pTemp);
+				IntPtr hDevice;
+				uint error = AIOAIO.PIO_GetDeviceHandle(iBoard, out hDevice);
 
 				if (error != ERROR_SUCCESS)
 				{
@@ -196,7 +196,7 @@ namespace MyNamespace
 							// bWait is true, so this blocks until the oldest read finishes. The
 							// termination check below is therefore only reached after a
 							// completion.
-							bool result = GetOverlappedResult(pTemp, ref rd.ovl, ref NumRead, true);
+							bool result = GetOverlappedResult(hDevice, ref rd.ovl, ref NumRead, true);
 							error = result? ERROR_SUCCESS : (uint)Marshal.GetLastWin32Error();
 							// These two codes count as a completed read, not a failure.
 							if (error == ERROR_NO_MORE_FILES || error == ERROR_TRANSLATION_COMPLETE)
