@@ -107,13 +107,13 @@ namespace AIOAIONet
         internal static extern UInt32 BRD_GetRev(UInt64 iBoard, out UInt32 pRev);
 
         [DllImport("AIOAIO.DLL", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern UInt32 DAC_SetRange1(UInt64 iBoard, UInt32 ch = 0xFFFFFFFF, Range range = Range.NoChange);
+        internal static extern UInt32 DAC_SetRange1(UInt64 iBoard, UInt32 ch = ciAll, Range range = Range.NoChange);
         [DllImport("AIOAIO.DLL", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         internal static extern UInt32 DAC_SetRangeAll(UInt64 iBoard, Int32 rangeCt, IntPtr pRangeCodes);
         [DllImport("AIOAIO.DLL", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern UInt32 DAC_OutputCounts(UInt64 iBoard, UInt32 ch = 0xFFFFFFFF, UInt64 raw = ulong.MaxValue);
+        internal static extern UInt32 DAC_OutputCounts(UInt64 iBoard, UInt32 ch = ciAll, UInt64 raw = ulong.MaxValue);
         [DllImport("AIOAIO.DLL", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern UInt32 DAC_OutputV(UInt64 iBoard, UInt32 ch = 0xFFFFFFFF, double V = 0);
+        internal static extern UInt32 DAC_OutputV(UInt64 iBoard, UInt32 ch = ciAll, double V = 0);
         [DllImport("AIOAIO.DLL", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         internal static extern UInt32 DAC_OutputVAll(UInt64 iBoard, UInt32 Ct, IntPtr V);
         [DllImport("AIOAIO.DLL", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
@@ -124,7 +124,7 @@ namespace AIOAIONet
         /// omitting the range argument changes the hardware setting.
         /// </summary>
         [DllImport("AIOAIO.DLL", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern UInt32 ADC_SetRange1(UInt64 iBoard, Sequencer ADC, UInt32 channel = 0xFFFFFFFF, Range range = Range.Bipolar10);
+        internal static extern UInt32 ADC_SetRange1(UInt64 iBoard, Sequencer ADC, UInt32 channel = ciAll, Range range = Range.Bipolar10);
         [DllImport("AIOAIO.DLL", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         internal static extern UInt32 ADC_SetRangeAll(UInt64 iBoard, Sequencer ADC, UInt32 rangeCt, IntPtr ranges);
         [DllImport("AIOAIO.DLL", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]

@@ -860,7 +860,7 @@ namespace MyNamespace
 			{
 				string str;
 				uint error = AIOAIO.BRD_GetName((ulong)iCur,out str);
-				if (error != 0)
+				if (error != ERROR_SUCCESS)
 				{
 					str = "<Error " + error + " from BRD_GetName>";
 				}
@@ -956,7 +956,7 @@ namespace MyNamespace
 			}
 
 			AIOAIO.Range rad = ConvertRangeIndex(irad);
-			AIOAIO.ADC_SetRange1(iBoard,AIOAIO.Sequencer.First,INFINITE,rad);
+			AIOAIO.ADC_SetRange1(iBoard,AIOAIO.Sequencer.First,AIOAIO.ciAll,rad);
 			AIOAIO.ADC_SetRate(iBoard,AIOAIO.Sequencer.First,dblHz);
 
 			// Single-ended sets 0x800 and puts channels-1 at bit 12. Differential clears 0x800 and
