@@ -624,7 +624,7 @@ namespace MyNamespace
 					sb.Append($"{iSample}\t");
 					if ((val & int.MinValue) != 0)
 					{
-						sb.AppendLine(String.Format("SYNC / Overflow?"));
+						sb.AppendLine("SYNC / Overflow?");
 					}
 					else
 					{
@@ -647,7 +647,7 @@ namespace MyNamespace
 				// Counts are scaled against the 16-bit full scale, then times the range's volts.
 				// For example, 16384 counts at index 1 gives 0.5 * 5.0 = 2.5 V. Index 6 and
 				// unknown indexes use the 5 V scale.
-				double dbl_os = (double)counts / 32768.0;
+				double dbl_os = counts / 32768.0;
 				switch (irad)
 				{
 					case 0:
