@@ -18,8 +18,8 @@ namespace AIOAIONet
         /// </summary>
         public const UInt64 biNone = 0xFFFFFFFFFFFFFFFF;
         /// <summary>
-        /// All ones addresses every channel; the DAC entry points below use the same value as their
-        /// channel default.
+        /// All ones addresses every channel; the entry points below take it as their channel
+        /// default.
         /// </summary>
         public const UInt32 ciAll = 0xFFFFFFFF;
         /// <summary>
